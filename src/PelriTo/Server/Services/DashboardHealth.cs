@@ -1,0 +1,3 @@
+namespace PelriTo.Server.Services;
+
+internal sealed record DashboardHealth(string Status, bool MoSlReadable, bool MoSlIndexBusy, bool PelriToWritable);

@@ -1,0 +1,6 @@
+namespace PelriTo.Server.Services;
+
+public sealed record PelriToLegacyStorageRoot(
+    string ProductFolder,
+    PelriToStoragePathSet Paths,
+    bool IsExpectedRetainedSource);
