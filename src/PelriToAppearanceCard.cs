@@ -72,7 +72,7 @@ internal sealed class PelriToAppearanceCard : Panel
             _titleBand,
             _headerLine,
             _body,
-            pushThroughSiblings: false));
+            fillBody: false));
         ApplyTheme(PelriToPalette.Light);
     }
 

@@ -97,7 +97,7 @@ internal sealed class PelriToBackupDestinationCard : Panel
             _titleBand,
             _headerLine,
             _body,
-            pushThroughSiblings: false));
+            fillBody: false));
 
         _titleLabel.UseMnemonic = false;
         _descriptionLabel.UseMnemonic = false;

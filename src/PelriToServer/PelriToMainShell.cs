@@ -34,7 +34,7 @@ internal sealed class PelriToMainShell : UserControl
         Func<PelriToDestination, CancellationToken, Task>? initializePageAsync = null)
     {
         ValidatePages(pages);
-        _pages = new Dictionary<PelriToDestination, UserControl>(pages);
+        _pages = pages.ToDictionary(static pair => pair.Key, static pair => pair.Value);
         _initializePageAsync = initializePageAsync;
 
         Dock = DockStyle.Fill;

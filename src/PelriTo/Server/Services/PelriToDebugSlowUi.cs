@@ -11,5 +11,9 @@ internal static class PelriToDebugSlowUi
 
     internal static void WaitIfRequested()
     {
+        if (Environment.GetCommandLineArgs().Contains(Argument, StringComparer.OrdinalIgnoreCase))
+        {
+            Thread.Sleep(Delay);
+        }
     }
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using PelriTo.Services;
 
 namespace PelriTo.Server.Tray;
 

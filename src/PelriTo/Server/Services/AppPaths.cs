@@ -1,0 +1,44 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace PelriTo.Server.Services;
+
+/// <summary>Where PelriTo keeps its own data: one storage root under LocalApplicationData.</summary>
+public sealed class AppPaths
+{
+    internal const int DefaultPort = 5180;
+
+    public AppPaths()
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelriTo"))
+    {
+    }
+
+    public AppPaths(string rootPath)
+    {
+        ActiveStorageRootPath = Path.GetFullPath(rootPath);
+    }
+
+    public string ActiveStorageRootPath { get; }
+
+    public string ConfigPath => Path.Combine(ActiveStorageRootPath, "PelriTo_config.json");
+
+    public string LogPath => Path.Combine(ActiveStorageRootPath, "PelriTo.log");
+
+    /// <summary>The local service port: <c>PelriTo.Port</c> in the config when set, else <see cref="DefaultPort"/>.</summary>
+    internal int ResolvePort()
+        => ReadConfigValue("Port") is JsonValue value && value.TryGetValue(out int port) && port is > 0 and < 65536
+            ? port
+            : DefaultPort;
+
+    private JsonNode? ReadConfigValue(string name)
+    {
+        try
+        {
+            return (JsonNode.Parse(File.ReadAllText(ConfigPath)) as JsonObject)?["PelriTo"]?[name];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PelriTo.Server.Services;
+
+public enum MoSlState
+{
+    Readable,
+    IndexBusy,
+    Locked,
+    Missing,
+    Unreadable
+}
