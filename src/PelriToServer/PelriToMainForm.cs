@@ -11,11 +11,15 @@ internal sealed class PelriToMainForm : Form
     private readonly string _mcpUrl;
     private readonly PelriToStatusPage _statusPage;
     private readonly PelriToSettingsPage _settingsPage;
+    private readonly IPelriToStartupStore _startupStore;
+    private PelriToPreferences _preferences;
 
     internal PelriToMainForm(AppPaths paths, ILogger logger)
     {
         _paths = paths;
         _logger = logger;
+        _startupStore = PelriToAutostart.CreateProductStore();
+        _preferences = PelriToPreferencesFile.Load(paths.PreferencesPath);
         int port = paths.ResolvePort();
         _mcpUrl = $"http://127.0.0.1:{port}/mcp";
 
@@ -37,9 +41,111 @@ internal sealed class PelriToMainForm : Form
             [PelriToDestination.SettingsMaintenance] = _settingsPage
         });
         Controls.Add(Shell);
+
+        _settingsPage.AccessSelectionChanged += SaveAccessSelection;
+        _settingsPage.BrowseAccessFolderRequested += BrowseAccessFolder;
+        _settingsPage.RegenerateAccessTokenRequested += () => SaveAccess(regenerateToken: true);
+        _settingsPage.CopyAccessTextRequested += CopyText;
+        _settingsPage.StartWithWindowsChosen += ChooseStartWithWindows;
+        _settingsPage.BrowseBackupDestinationRequested += BrowseBackupDestination;
+        Shell.PageShown += destination =>
+        {
+            if (destination == PelriToDestination.SettingsMaintenance)
+            {
+                ApplySettings();
+            }
+        };
+        ApplySettings();
     }
 
     internal PelriToMainShell Shell { get; }
+
+    /// <summary>Asks for a folder; null when none was chosen.</summary>
+    internal Func<string, string?> ChooseFolder { get; set; } = description =>
+    {
+        using FolderBrowserDialog dialog = new() { Description = description };
+        return dialog.ShowDialog() == DialogResult.OK ? dialog.SelectedPath : null;
+    };
+
+    private void ApplySettings()
+    {
+        ApplyAccessSettings();
+        _settingsPage.ApplyStartWithWindows(_startupStore.IsEnabled());
+        _settingsPage.ApplyBackupDestination(_preferences.BackupDestinationPath ?? "");
+    }
+
+    private void ApplyAccessSettings()
+    {
+        try
+        {
+            PelriToAccessSettings settings = PelriToAccessSettings.Load(_paths.ConfigPath);
+            _settingsPage.AccessCard.ApplyState(
+                PelriToAccessUi.ModeFrom(settings),
+                settings.FolderPath ?? "",
+                settings.WholeIndexToken,
+                settings.TokenUseLines());
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            _logger.LogWarning(ex, "PelriTo could not read the access settings.");
+        }
+    }
+
+    private void SaveAccessSelection()
+    {
+        if (_settingsPage.AccessCard.CanCommit)
+        {
+            SaveAccess(regenerateToken: false);
+        }
+    }
+
+    private void SaveAccess(bool regenerateToken)
+    {
+        PelriToAccessCard card = _settingsPage.AccessCard;
+        try
+        {
+            PelriToAccessUi.TrySave(_paths.ConfigPath, card.SelectedMode, card.FolderText, regenerateToken);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning(ex, "PelriTo could not save the access settings.");
+            MessageBox.Show(this, "PelriTo could not save the access settings: " + ex.Message, "PelriTo");
+        }
+
+        ApplyAccessSettings();
+    }
+
+    private void BrowseAccessFolder()
+    {
+        string? folder = ChooseFolder("Choose the folder PelriTo may read for AI.");
+        if (folder is not null)
+        {
+            _settingsPage.AccessCard.ApplyFolder(folder);
+        }
+    }
+
+    private void ChooseStartWithWindows(bool enabled)
+    {
+        _startupStore.Apply(enabled, typeof(PelriToMainForm).Assembly.Location);
+        _settingsPage.ApplyStartWithWindows(_startupStore.IsEnabled());
+    }
+
+    private void BrowseBackupDestination()
+    {
+        string? folder = ChooseFolder("Choose where PelriTo saves backups.");
+        if (folder is null)
+        {
+            return;
+        }
+
+        PelriToPreferences updated = _preferences with { BackupDestinationPath = folder };
+        if (PelriToPreferencesFile.TrySave(_paths.PreferencesPath, updated))
+        {
+            _preferences = updated;
+        }
+
+        _settingsPage.ApplyBackupDestination(_preferences.BackupDestinationPath ?? "");
+    }
 
     private void CopyText(string text)
     {

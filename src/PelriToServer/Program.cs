@@ -5,14 +5,23 @@ namespace PelriToServer;
 
 internal static class Program
 {
+    internal const string TrayArgument = "--tray";
+
     [STAThread]
-    internal static int Main()
+    internal static int Main(string[] args)
     {
         PelriToDebugSlowUi.WaitIfRequested();
         Stopwatch startup = Stopwatch.StartNew();
         AppPaths paths = new();
         Directory.CreateDirectory(paths.ActiveStorageRootPath);
         PelriToFileLogger logger = new(paths.LogPath);
+        bool databaseExisted = File.Exists(paths.PelriToDbPath);
+        PelriToRepository repository = new(paths);
+        repository.Initialize();
+        bool showWindow = ContextSetupGate.ShouldShowWindowAtStart(
+            wantsWindow: !args.Contains(TrayArgument, StringComparer.OrdinalIgnoreCase),
+            databaseExistedBeforeInitialize: databaseExisted,
+            PelriToPreferencesFile.Load(paths.PreferencesPath));
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
@@ -27,8 +36,45 @@ internal static class Program
             return 1;
         }
 
-        form.Shown += (_, _) => logger.LogInformation("{Line}", PelriToUiStartupLog.Ready(startup.ElapsedMilliseconds));
-        Application.Run(form);
+        logger.LogInformation("{Line}", PelriToUiStartupLog.Ready(startup.ElapsedMilliseconds));
+        if (showWindow)
+        {
+            Application.Run(form);
+        }
+        else
+        {
+            using NotifyIcon tray = CreateTrayIcon(form);
+            Application.Run();
+        }
+
         return 0;
+    }
+
+    /// <summary>The tray start: double-click opens the window, closing it hides it again, Exit quits.</summary>
+    private static NotifyIcon CreateTrayIcon(PelriToMainForm form)
+    {
+        ContextMenuStrip menu = new();
+        menu.Items.Add("Exit", null, (_, _) => Application.Exit());
+        NotifyIcon tray = new()
+        {
+            Icon = SystemIcons.Application,
+            Text = "PelriTo",
+            ContextMenuStrip = menu,
+            Visible = true
+        };
+        tray.DoubleClick += (_, _) =>
+        {
+            form.Show();
+            form.Activate();
+        };
+        form.FormClosing += (_, e) =>
+        {
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                form.Hide();
+            }
+        };
+        return tray;
     }
 }

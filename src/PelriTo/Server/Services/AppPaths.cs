@@ -24,6 +24,10 @@ public sealed class AppPaths
 
     public string LogPath => Path.Combine(ActiveStorageRootPath, "PelriTo.log");
 
+    public string PreferencesPath => Path.Combine(ActiveStorageRootPath, "PelriTo_preferences.json");
+
+    public string PelriToDbPath => Path.Combine(ActiveStorageRootPath, "PelriTo.db");
+
     /// <summary>The local service port: <c>PelriTo.Port</c> in the config when set, else <see cref="DefaultPort"/>.</summary>
     internal int ResolvePort()
         => ReadConfigValue("Port") is JsonValue value && value.TryGetValue(out int port) && port is > 0 and < 65536
