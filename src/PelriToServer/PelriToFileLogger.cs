@@ -1,7 +1,7 @@
 namespace PelriToServer;
 
-/// <summary>The app's logger: appends one line an entry to the log file.</summary>
-internal sealed class PelriToFileLogger : ILogger
+/// <summary>The app's logger: appends one line an entry to the log file. As a factory it serves typed loggers.</summary>
+internal sealed class PelriToFileLogger : ILogger, ILoggerFactory
 {
     private readonly string _path;
     private readonly object _sync = new();
@@ -13,6 +13,14 @@ internal sealed class PelriToFileLogger : ILogger
 
     public IDisposable? BeginScope<TState>(TState state)
         where TState : notnull => null;
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public void AddProvider(ILoggerProvider provider) => throw new NotSupportedException();
+
+    public void Dispose()
+    {
+    }
 
     public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
 

@@ -12,12 +12,19 @@ internal sealed class PelriToMainForm : Form
     private readonly PelriToStatusPage _statusPage;
     private readonly PelriToSettingsPage _settingsPage;
     private readonly IPelriToStartupStore _startupStore;
+    private readonly BackupExportService _backupExport;
+    private readonly System.Windows.Forms.Timer _autoBackupTimer;
     private PelriToPreferences _preferences;
 
-    internal PelriToMainForm(AppPaths paths, ILogger logger)
+    internal PelriToMainForm(
+        AppPaths paths,
+        PelriToFileLogger logger,
+        PelriToRepository repository,
+        MaintenanceOperationGate maintenanceGate)
     {
         _paths = paths;
         _logger = logger;
+        _backupExport = new BackupExportService(paths, repository, logger.CreateLogger<BackupExportService>(), maintenanceGate);
         _startupStore = PelriToAutostart.CreateProductStore();
         _preferences = PelriToPreferencesFile.Load(paths.PreferencesPath);
         int port = paths.ResolvePort();
@@ -29,7 +36,7 @@ internal sealed class PelriToMainForm : Form
         MinimumSize = new Size(860, 600);
 
         _statusPage = new PelriToStatusPage(() => { }, () => CopyText(_mcpUrl), showOpenWebUi: false);
-        _settingsPage = new PelriToSettingsPage(() => { }, () => { }, () => { }, _mcpUrl);
+        _settingsPage = new PelriToSettingsPage(BackupContext, () => { }, () => { }, _mcpUrl);
 
         Shell = new PelriToMainShell(new Dictionary<PelriToDestination, UserControl>
         {
@@ -56,6 +63,11 @@ internal sealed class PelriToMainForm : Form
             }
         };
         ApplySettings();
+
+        _autoBackupTimer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromHours(1).TotalMilliseconds };
+        _autoBackupTimer.Tick += (_, _) => _ = RunDailyAutoBackupAsync();
+        _autoBackupTimer.Start();
+        _ = RunDailyAutoBackupAsync();
     }
 
     internal PelriToMainShell Shell { get; }
@@ -138,6 +150,12 @@ internal sealed class PelriToMainForm : Form
             return;
         }
 
+        if (_backupExport.IsForbiddenDestination(folder))
+        {
+            MessageBox.Show(this, "Choose a backup destination outside the PelriTo data and work folders.", "PelriTo");
+            return;
+        }
+
         PelriToPreferences updated = _preferences with { BackupDestinationPath = folder };
         if (PelriToPreferencesFile.TrySave(_paths.PreferencesPath, updated))
         {
@@ -157,5 +175,73 @@ internal sealed class PelriToMainForm : Form
         {
             _logger.LogWarning(ex, "PelriTo could not copy to the clipboard.");
         }
+    }
+
+    private async void BackupContext()
+    {
+        string? saved = _preferences.BackupDestinationPath;
+        using SaveFileDialog dialog = new()
+        {
+            InitialDirectory = !string.IsNullOrEmpty(saved) && Directory.Exists(saved)
+                ? saved
+                : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            FileName = _backupExport.CreateBackupFileName(),
+            Filter = "PelriTo backup (*.mcbackup)|*.mcbackup",
+            DefaultExt = "mcbackup",
+            OverwritePrompt = true
+        };
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        // The dialog has already asked before replacing a file.
+        bool overwrite = File.Exists(dialog.FileName);
+        _settingsPage.SetBackupBusy(true);
+        try
+        {
+            BackupExportResult result = await _backupExport.ExportAsync(dialog.FileName, overwrite);
+            MessageBox.Show(
+                this,
+                $"Backup written to {result.DestinationPath}\n{result.ContainerBytes:N0} bytes, {result.PayloadFileCount} files.",
+                "PelriTo");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Portable context backup failed.");
+            MessageBox.Show(this, "PelriTo could not write the backup: " + ex.Message, "PelriTo");
+        }
+        finally
+        {
+            _settingsPage.SetBackupBusy(false);
+        }
+    }
+
+    private async Task RunDailyAutoBackupAsync()
+    {
+        try
+        {
+            DailyAutoBackupOutcome outcome = await _backupExport.TryWriteDailyAutoBackupAsync(
+                _preferences.BackupDestinationPath ?? "",
+                DateTime.Now);
+            if (outcome == DailyAutoBackupOutcome.Written)
+            {
+                _logger.LogInformation("Daily automatic backup written.");
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Daily automatic backup failed.");
+        }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _autoBackupTimer.Dispose();
+        }
+
+        base.Dispose(disposing);
     }
 }

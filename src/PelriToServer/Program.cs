@@ -28,7 +28,7 @@ internal static class Program
         PelriToMainForm form;
         try
         {
-            form = new PelriToMainForm(paths, logger);
+            form = new PelriToMainForm(paths, logger, repository, new MaintenanceOperationGate());
         }
         catch (Exception ex)
         {

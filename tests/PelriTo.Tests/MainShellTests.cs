@@ -9,7 +9,7 @@ public sealed class MainShellTests
     public void ClickingARailRowShowsItsPage()
     {
         using TempRoot root = new();
-        using PelriToMainForm form = new(root.Paths, new PelriToFileLogger(root.Paths.LogPath));
+        using PelriToMainForm form = root.CreateForm();
         form.Show();
         PelriToMainShell shell = form.Shell;
         Assert.IsType<PelriToStatusPage>(shell.SelectedPage);

@@ -55,7 +55,7 @@ public sealed class SettingsTests
             FindButton(SettingsPage(form).BackupDestinationCard, "Browse").PerformClick();
         }
 
-        using PelriToMainForm reloaded = new(root.Paths, new PelriToFileLogger(root.Paths.LogPath));
+        using PelriToMainForm reloaded = root.CreateForm();
         Assert.Equal(root.Path, SettingsPage(reloaded).BackupDestinationCard.PathText);
         Assert.Equal(root.Path, PelriToPreferencesFile.Load(root.Paths.PreferencesPath).BackupDestinationPath);
     }
@@ -143,7 +143,7 @@ public sealed class SettingsTests
 
     internal static PelriToMainForm ShowSettings(TempRoot root)
     {
-        PelriToMainForm form = new(root.Paths, new PelriToFileLogger(root.Paths.LogPath));
+        PelriToMainForm form = root.CreateForm();
         form.Show();
         form.Shell.ActivateNavigationForTest(PelriToDestination.SettingsMaintenance);
         return form;

@@ -1,4 +1,5 @@
 using PelriTo.Server.Services;
+using PelriToServer;
 
 namespace PelriTo.Tests;
 
@@ -11,11 +12,20 @@ internal sealed class TempRoot : IDisposable
         Directory.CreateDirectory(Path);
         Paths = new AppPaths(System.IO.Path.Combine(Path, "data"));
         Directory.CreateDirectory(Paths.ActiveStorageRootPath);
+        Repository = new PelriToRepository(Paths);
+        Repository.Initialize();
     }
 
     internal string Path { get; }
 
     internal AppPaths Paths { get; }
+
+    internal PelriToRepository Repository { get; }
+
+    internal PelriToFileLogger Logger => new(Paths.LogPath);
+
+    /// <summary>The main form as the program builds it, over this root.</summary>
+    internal PelriToMainForm CreateForm() => new(Paths, Logger, Repository, new MaintenanceOperationGate());
 
     public void Dispose()
     {

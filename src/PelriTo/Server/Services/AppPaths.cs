@@ -28,6 +28,14 @@ public sealed class AppPaths
 
     public string PelriToDbPath => Path.Combine(ActiveStorageRootPath, "PelriTo.db");
 
+    public string MemoryPath => Path.Combine(ActiveStorageRootPath, "memory");
+
+    public string WeeklyDigestPath => Path.Combine(ActiveStorageRootPath, "weeklyDigest");
+
+    public StorageLayoutPaths StorageLayout => new(Path.Combine(ActiveStorageRootPath, "work"));
+
+    public string BackupWorkRootPath => Path.Combine(StorageLayout.WorkRootPath, "backup");
+
     /// <summary>The local service port: <c>PelriTo.Port</c> in the config when set, else <see cref="DefaultPort"/>.</summary>
     internal int ResolvePort()
         => ReadConfigValue("Port") is JsonValue value && value.TryGetValue(out int port) && port is > 0 and < 65536
@@ -46,3 +54,5 @@ public sealed class AppPaths
         }
     }
 }
+
+public sealed record StorageLayoutPaths(string WorkRootPath);

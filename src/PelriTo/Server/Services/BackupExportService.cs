@@ -291,7 +291,7 @@ public sealed class BackupExportService
         string filePath,
         CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             filePath,
             FileMode.Open,
             FileAccess.Read,

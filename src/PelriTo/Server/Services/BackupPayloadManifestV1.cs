@@ -12,6 +12,7 @@ internal sealed record BackupPayloadManifestV1(
 {
     private const int MaxEntries = 100000;
     internal const string ProductName = "PelriTo";
+    internal const int FormatVersion = 1;
     internal const string DatabaseArchivePath = "databases/PelriTo.db";
     internal const string ConfigArchivePath = "config/PelriTo_config.json";
     internal const string MemoryPrefix = "memory/";
@@ -47,6 +48,64 @@ internal sealed record BackupPayloadManifestV1(
         }
 
         return true;
+    }
+
+    /// <summary>Parses and checks a manifest: product, version, entries with allowed, unique paths, the required ones, and the byte total.</summary>
+    /// <exception cref="BackupContainerException">Code <c>invalid_manifest</c>.</exception>
+    internal static BackupPayloadManifestV1 Parse(byte[] json)
+    {
+        JsonDocument document;
+        try
+        {
+            document = JsonDocument.Parse(json);
+        }
+        catch (JsonException)
+        {
+            throw InvalidManifest();
+        }
+
+        using (document)
+        {
+            JsonElement root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || GetRequiredString(root, "product") != ProductName
+                || GetRequiredInt32(root, "formatVersion") != FormatVersion)
+            {
+                throw InvalidManifest();
+            }
+
+            string createdAtUtc = GetRequiredString(root, "createdAtUtc");
+            long payloadBytes = GetRequiredInt64(root, "payloadBytes");
+            if (!root.TryGetProperty("entries", out JsonElement items)
+                || items.ValueKind != JsonValueKind.Array
+                || items.GetArrayLength() > MaxEntries)
+            {
+                throw InvalidManifest();
+            }
+
+            List<BackupPayloadManifestEntry> entries = new();
+            HashSet<string> paths = new(StringComparer.OrdinalIgnoreCase);
+            long total = 0;
+            foreach (JsonElement item in items.EnumerateArray())
+            {
+                if (item.ValueKind != JsonValueKind.Object)
+                    throw InvalidManifest();
+
+                string path = GetRequiredString(item, "path");
+                long size = GetRequiredInt64(item, "size");
+                string sha256 = GetRequiredString(item, "sha256");
+                if (!IsAllowedArchivePath(path) || !paths.Add(path) || size < 0 || sha256.Length != 64)
+                    throw InvalidManifest();
+
+                total += size;
+                entries.Add(new BackupPayloadManifestEntry(path, size, sha256));
+            }
+
+            if (RequiredPaths.Any(required => !paths.Contains(required)) || total != payloadBytes)
+                throw InvalidManifest();
+
+            return new BackupPayloadManifestV1(createdAtUtc, entries, payloadBytes);
+        }
     }
 
     private static readonly string[] RequiredPaths =
