@@ -1,3 +1,4 @@
+using PelriTo.Server;
 using PelriTo.Server.Services;
 using PelriTo.Server.Tray;
 
@@ -14,21 +15,25 @@ internal sealed class PelriToMainForm : Form
     private readonly IPelriToStartupStore _startupStore;
     private readonly BackupExportService _backupExport;
     private readonly System.Windows.Forms.Timer _autoBackupTimer;
+    private readonly System.Windows.Forms.Timer _diagnosticsTimer;
+    private readonly PelriToLocalService _localService;
+    private bool _refreshingDiagnostics;
     private PelriToPreferences _preferences;
 
     internal PelriToMainForm(
         AppPaths paths,
         PelriToFileLogger logger,
-        PelriToRepository repository,
+        PelriToLocalService localService,
         MaintenanceOperationGate maintenanceGate)
     {
         _paths = paths;
         _logger = logger;
-        _backupExport = new BackupExportService(paths, repository, logger.CreateLogger<BackupExportService>(), maintenanceGate);
+        _localService = localService;
+        _backupExport = new BackupExportService(
+            paths, localService.Repository, logger.CreateLogger<BackupExportService>(), maintenanceGate);
         _startupStore = PelriToAutostart.CreateProductStore();
         _preferences = PelriToPreferencesFile.Load(paths.PreferencesPath);
-        int port = paths.ResolvePort();
-        _mcpUrl = $"http://127.0.0.1:{port}/mcp";
+        _mcpUrl = $"http://127.0.0.1:{localService.Port}/mcp";
 
         Text = "PelriTo";
         StartPosition = FormStartPosition.CenterScreen;
@@ -55,14 +60,24 @@ internal sealed class PelriToMainForm : Form
         _settingsPage.CopyAccessTextRequested += CopyText;
         _settingsPage.StartWithWindowsChosen += ChooseStartWithWindows;
         _settingsPage.BrowseBackupDestinationRequested += BrowseBackupDestination;
+        _diagnosticsTimer = new System.Windows.Forms.Timer { Interval = 5000 };
+        _diagnosticsTimer.Tick += (_, _) => _ = RefreshDiagnosticsAsync();
         Shell.PageShown += destination =>
         {
             if (destination == PelriToDestination.SettingsMaintenance)
             {
                 ApplySettings();
             }
+
+            _diagnosticsTimer.Enabled = destination == PelriToDestination.StatusDiagnostics;
+            if (_diagnosticsTimer.Enabled)
+            {
+                _ = RefreshDiagnosticsAsync();
+            }
         };
         ApplySettings();
+        _diagnosticsTimer.Start();
+        _ = RefreshDiagnosticsAsync();
 
         _autoBackupTimer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromHours(1).TotalMilliseconds };
         _autoBackupTimer.Tick += (_, _) => _ = RunDailyAutoBackupAsync();
@@ -217,6 +232,33 @@ internal sealed class PelriToMainForm : Form
         }
     }
 
+    /// <summary>Builds the Diagnostics snapshot off the UI thread, then shows it.</summary>
+    internal async Task RefreshDiagnosticsAsync()
+    {
+        if (_refreshingDiagnostics)
+        {
+            return;
+        }
+
+        _refreshingDiagnostics = true;
+        try
+        {
+            PelriTo.Server.Models.DashboardSnapshot snapshot = await Task.Run(_localService.BuildSnapshotAsync);
+            if (!IsDisposed)
+            {
+                _statusPage.ApplySnapshot(snapshot);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "PelriTo could not refresh the Diagnostics page.");
+        }
+        finally
+        {
+            _refreshingDiagnostics = false;
+        }
+    }
+
     private async Task RunDailyAutoBackupAsync()
     {
         try
@@ -240,6 +282,7 @@ internal sealed class PelriToMainForm : Form
         if (disposing)
         {
             _autoBackupTimer.Dispose();
+            _diagnosticsTimer.Dispose();
         }
 
         base.Dispose(disposing);

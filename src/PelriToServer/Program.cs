@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using PelriTo.Server;
 using PelriTo.Server.Services;
 
 namespace PelriToServer;
@@ -23,16 +24,28 @@ internal static class Program
             databaseExistedBeforeInitialize: databaseExisted,
             PelriToPreferencesFile.Load(paths.PreferencesPath));
 
+        PelriToLocalService localService = new(paths, repository, logger);
+        try
+        {
+            localService.StartAsync().GetAwaiter().GetResult();
+            logger.LogInformation("Local service listening on http://127.0.0.1:{Port}/", localService.Port);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "PelriTo could not start its local service on port {Port}.", localService.Port);
+        }
+
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         PelriToMainForm form;
         try
         {
-            form = new PelriToMainForm(paths, logger, repository, new MaintenanceOperationGate());
+            form = new PelriToMainForm(paths, logger, localService, new MaintenanceOperationGate());
         }
         catch (Exception ex)
         {
             logger.LogError(ex, "{Line}", PelriToUiStartupLog.ConstructorFailed(PelriToUiStartupLog.ExceptionTypeName(ex)));
+            localService.StopAsync().GetAwaiter().GetResult();
             return 1;
         }
 
@@ -47,6 +60,8 @@ internal static class Program
             Application.Run();
         }
 
+        localService.StopAsync().GetAwaiter().GetResult();
+        repository.DrainBackgroundWritesAsync().GetAwaiter().GetResult();
         return 0;
     }
 

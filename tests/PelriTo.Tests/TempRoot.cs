@@ -1,3 +1,4 @@
+using PelriTo.Server;
 using PelriTo.Server.Services;
 using PelriToServer;
 
@@ -25,7 +26,9 @@ internal sealed class TempRoot : IDisposable
     internal PelriToFileLogger Logger => new(Paths.LogPath);
 
     /// <summary>The main form as the program builds it, over this root.</summary>
-    internal PelriToMainForm CreateForm() => new(Paths, Logger, Repository, new MaintenanceOperationGate());
+    internal PelriToMainForm CreateForm() => new(Paths, Logger, CreateLocalService(), new MaintenanceOperationGate());
+
+    internal PelriToLocalService CreateLocalService() => new(Paths, Repository, Logger);
 
     public void Dispose()
     {

@@ -42,6 +42,12 @@ public sealed class AppPaths
             ? port
             : DefaultPort;
 
+    /// <summary>SelvaVel's MoSl.db: <c>PelriTo.MoSlDbPath</c> in the config when set, else SelvaVel's data folder.</summary>
+    public string ResolveMoSlDbPath()
+        => ReadConfigValue("MoSlDbPath") is JsonValue value && value.TryGetValue(out string? path) && !string.IsNullOrWhiteSpace(path)
+            ? path
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelvaVel", "MoSl.db");
+
     private JsonNode? ReadConfigValue(string name)
     {
         try

@@ -130,19 +130,19 @@ public sealed class MoSlDatabase
         try
         {
             await connection.OpenAsync(cancellationToken);
-            await using SqliteCommand probe = connection.CreateCommand();
+            using SqliteCommand probe = connection.CreateCommand();
             probe.CommandText = "SELECT 1 FROM sqlite_master LIMIT 1;";
             await probe.ExecuteScalarAsync(cancellationToken);
         }
         catch (SqliteException e) when (e.SqliteErrorCode is SqliteBusy or SqliteLocked)
         {
-            await connection.DisposeAsync();
+            connection.Dispose();
             NoteLocked(e.SqliteErrorCode);
             throw new MoSlUnavailableException(MoSlState.Locked);
         }
         catch
         {
-            await connection.DisposeAsync();
+            connection.Dispose();
             throw;
         }
 
@@ -154,7 +154,7 @@ public sealed class MoSlDatabase
     {
         try
         {
-            await using SqliteConnection connection = await OpenAsync(cancellationToken);
+            using SqliteConnection connection = await OpenAsync(cancellationToken);
             return MoSlState.Readable;
         }
         catch (MoSlUnavailableException unavailable)
