@@ -41,7 +41,8 @@ internal sealed class PelriToMainForm : Form
         MinimumSize = new Size(860, 600);
 
         _statusPage = new PelriToStatusPage(() => { }, () => CopyText(_mcpUrl), showOpenWebUi: false);
-        _settingsPage = new PelriToSettingsPage(BackupContext, () => { }, () => { }, _mcpUrl);
+        Restore = new BackupRestoreService(paths, maintenanceGate, logger);
+        _settingsPage = new PelriToSettingsPage(BackupContext, RestoreBackup, () => { }, _mcpUrl);
 
         Shell = new PelriToMainShell(new Dictionary<PelriToDestination, UserControl>
         {
@@ -86,6 +87,9 @@ internal sealed class PelriToMainForm : Form
     }
 
     internal PelriToMainShell Shell { get; }
+
+    /// <summary>The restore a user confirmed; the program applies it after the local service stops.</summary>
+    internal BackupRestoreService Restore { get; }
 
     /// <summary>Asks for a folder; null when none was chosen.</summary>
     internal Func<string, string?> ChooseFolder { get; set; } = description =>
@@ -257,6 +261,52 @@ internal sealed class PelriToMainForm : Form
         {
             _refreshingDiagnostics = false;
         }
+    }
+
+    private async void RestoreBackup()
+    {
+        using OpenFileDialog dialog = new()
+        {
+            Filter = "PelriTo backup (*.mcbackup)|*.mcbackup",
+            InitialDirectory = _preferences.BackupDestinationPath ?? ""
+        };
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        _settingsPage.SetRestoreBusy(true);
+        BackupRestorePreparationResult prepared;
+        try
+        {
+            prepared = await Restore.PrepareAsync(dialog.FileName);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning(ex, "Restore could not be prepared.");
+            MessageBox.Show(this, "PelriTo cannot restore this file: " + ex.Message, "PelriTo");
+            _settingsPage.SetRestoreBusy(false);
+            return;
+        }
+
+        string created = DateTimeOffset.TryParse(prepared.CreatedAtUtc, out DateTimeOffset createdAt)
+            ? createdAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm")
+            : prepared.CreatedAtUtc;
+        DialogResult answer = MessageBox.Show(
+            this,
+            $"Restore the backup made {created}?\n\nThis replaces this computer's context (activity, memory and weekly digests). "
+                + "PelriTo restarts to finish the restore.",
+            "PelriTo",
+            MessageBoxButtons.YesNo);
+        if (answer != DialogResult.Yes)
+        {
+            Restore.CancelPrepared();
+            _settingsPage.SetRestoreBusy(false);
+            return;
+        }
+
+        _logger.LogInformation("Restore confirmed; PelriTo restarts to apply it.");
+        Application.Exit();
     }
 
     private async Task RunDailyAutoBackupAsync()

@@ -16,13 +16,18 @@ internal static class Program
         AppPaths paths = new();
         Directory.CreateDirectory(paths.ActiveStorageRootPath);
         PelriToFileLogger logger = new(paths.LogPath);
+        string? restoreStatus = BackupRestoreService.SettleAfterRestart(paths, logger);
+        PelriToPreferences preferences = ContextSetupState.TryCompleteAfterValidatedRestore(
+            paths.PreferencesPath,
+            PelriToPreferencesFile.Load(paths.PreferencesPath),
+            restoreStatus);
         bool databaseExisted = File.Exists(paths.PelriToDbPath);
         PelriToRepository repository = new(paths);
         repository.Initialize();
         bool showWindow = ContextSetupGate.ShouldShowWindowAtStart(
             wantsWindow: !args.Contains(TrayArgument, StringComparer.OrdinalIgnoreCase),
             databaseExistedBeforeInitialize: databaseExisted,
-            PelriToPreferencesFile.Load(paths.PreferencesPath));
+            preferences);
 
         PelriToLocalService localService = new(paths, repository, logger);
         try
@@ -61,7 +66,7 @@ internal static class Program
         }
 
         localService.StopAsync().GetAwaiter().GetResult();
-        repository.DrainBackgroundWritesAsync().GetAwaiter().GetResult();
+        BackupRestoreHandoff.RunAfterHostStoppedAsync(repository, form.Restore, logger).GetAwaiter().GetResult();
         return 0;
     }
 

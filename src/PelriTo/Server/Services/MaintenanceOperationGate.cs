@@ -2,12 +2,14 @@ namespace PelriTo.Server.Services;
 
 public enum MaintenanceOperationKind
 {
-    Backup
+    Backup,
+    Restore
 }
 
 public enum MaintenanceOperationPhase
 {
-    Running
+    Running,
+    Prepared
 }
 
 public sealed class MaintenanceOperationInProgressException : InvalidOperationException
