@@ -42,7 +42,7 @@ internal sealed class PelriToMainForm : Form
 
         _statusPage = new PelriToStatusPage(() => { }, () => CopyText(_mcpUrl), showOpenWebUi: false);
         Restore = new BackupRestoreService(paths, maintenanceGate, logger);
-        _settingsPage = new PelriToSettingsPage(BackupContext, RestoreBackup, () => { }, _mcpUrl);
+        _settingsPage = new PelriToSettingsPage(BackupContext, RestoreBackup, ExportSupportReport, _mcpUrl);
 
         Shell = new PelriToMainShell(new Dictionary<PelriToDestination, UserControl>
         {
@@ -307,6 +307,43 @@ internal sealed class PelriToMainForm : Form
 
         _logger.LogInformation("Restore confirmed; PelriTo restarts to apply it.");
         Application.Exit();
+    }
+
+    /// <summary>The support report as the button writes it: in the backup destination, else the data root.</summary>
+    internal Task<string> WriteSupportReportAsync()
+        => Task.Run(() => SupportReport.ExportAsync(
+            _paths, _localService.Repository, _localService.MoSl, _localService.Port, _preferences.BackupDestinationPath));
+
+    private async void ExportSupportReport()
+    {
+        _settingsPage.SetSupportReportBusy(true);
+        string archivePath;
+        try
+        {
+            archivePath = await WriteSupportReportAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Support report export failed.");
+            MessageBox.Show(this, "PelriTo could not export the support report: " + ex.Message, "PelriTo");
+            return;
+        }
+        finally
+        {
+            _settingsPage.SetSupportReportBusy(false);
+        }
+
+        _logger.LogInformation("Support report exported. Path={Path}", archivePath);
+        string folder = Path.GetDirectoryName(archivePath)!;
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            _logger.LogWarning(ex, "PelriTo could not reveal the support report's folder.");
+            MessageBox.Show(this, "Support report saved: " + archivePath, "PelriTo");
+        }
     }
 
     private async Task RunDailyAutoBackupAsync()

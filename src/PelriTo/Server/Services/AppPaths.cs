@@ -30,6 +30,13 @@ public sealed class AppPaths
 
     public string MemoryPath => Path.Combine(ActiveStorageRootPath, "memory");
 
+    public string MemoryReadmePath => Path.Combine(MemoryPath, "README.md");
+
+    /// <summary>The context lives in the one storage root.</summary>
+    public string ContextRootPath => ActiveStorageRootPath;
+
+    public string SystemDocsPath => Path.Combine(ActiveStorageRootPath, "systemDocs");
+
     public string WeeklyDigestPath => Path.Combine(ActiveStorageRootPath, "weeklyDigest");
 
     public StorageLayoutPaths StorageLayout => new(Path.Combine(ActiveStorageRootPath, "work"));
