@@ -62,7 +62,13 @@ internal sealed class PelriToMainForm : Form
         _settingsPage.StartWithWindowsChosen += ChooseStartWithWindows;
         _settingsPage.BrowseBackupDestinationRequested += BrowseBackupDestination;
         _diagnosticsTimer = new System.Windows.Forms.Timer { Interval = 5000 };
-        _diagnosticsTimer.Tick += (_, _) => _ = RefreshDiagnosticsAsync();
+        _diagnosticsTimer.Tick += (_, _) =>
+        {
+            if (Visible)
+            {
+                _ = RefreshDiagnosticsAsync();
+            }
+        };
         Shell.PageShown += destination =>
         {
             if (destination == PelriToDestination.SettingsMaintenance)
