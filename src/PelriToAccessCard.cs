@@ -730,7 +730,7 @@ internal sealed class PelriToAccessCard : Panel
             return;
         }
 
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        Process.Start(NetCompat.DesktopOpen(uri.AbsoluteUri));
     }
 
     private static TableLayoutPanel CreateEqualRow(int columns, int bottomMargin)

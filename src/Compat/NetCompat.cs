@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -60,6 +61,11 @@ namespace PelriTo
         // .NET Framework's ECDsa already verifies the IEEE P1363 form.
         public static bool VerifyHash(this ECDsa key, ReadOnlySpan<byte> hash, ReadOnlySpan<byte> signature, DSASignatureFormat format)
             => format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation && key.VerifyHash(hash.ToArray(), signature.ToArray());
+
+        // Mono 6.8 never hands a URL or folder on to xdg-open itself, so Unix starts it directly.
+        public static ProcessStartInfo DesktopOpen(string target) => Path.DirectorySeparatorChar == '/'
+            ? new ProcessStartInfo("xdg-open") { Arguments = "\"" + target.Replace("\"", "\\\"") + "\"", UseShellExecute = false }
+            : new ProcessStartInfo(target) { UseShellExecute = true };
 
         // No DPI scaling under Mono: the logical value is the device value.
         public static int LogicalToDeviceUnits(this Control control, int value) => value;
