@@ -86,12 +86,6 @@ internal sealed class PelriToStartWithWindowsCard : Panel
     internal bool DisplayLabelsRenderAmpersands =>
         !_titleLabel.UseMnemonic && !_descriptionLabel.UseMnemonic && !_startCheck.UseMnemonic;
 
-    internal void PerformCheckClick()
-    {
-        _startCheck.Checked = !_startCheck.Checked;
-        StartWithWindowsChosen?.Invoke(_startCheck.Checked);
-    }
-
     /// <summary>Shows the stored state without raising <see cref="StartWithWindowsChosen"/>.</summary>
     internal void ApplyStartWithWindows(bool startWithWindows)
     {
