@@ -730,7 +730,7 @@ internal sealed class PelriToAccessCard : Panel
             return;
         }
 
-        Process.Start(NetCompat.DesktopOpen(uri.AbsoluteUri));
+        Process.Start(NetCompat.DesktopOpen(uri.AbsoluteUri))?.Dispose();
     }
 
     private static TableLayoutPanel CreateEqualRow(int columns, int bottomMargin)

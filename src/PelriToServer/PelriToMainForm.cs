@@ -343,7 +343,7 @@ internal sealed class PelriToMainForm : Form
         string folder = Path.GetDirectoryName(archivePath)!;
         try
         {
-            System.Diagnostics.Process.Start(NetCompat.DesktopOpen(folder));
+            System.Diagnostics.Process.Start(NetCompat.DesktopOpen(folder))?.Dispose();
         }
         catch (System.ComponentModel.Win32Exception ex)
         {

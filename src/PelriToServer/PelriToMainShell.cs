@@ -183,7 +183,8 @@ internal sealed class PelriToMainShell : UserControl
         }
         finally
         {
-            if (_pageInitializationTasks.TryGetValue(destination, out Task? current)
+            if (initializationTask.IsFaulted
+                && _pageInitializationTasks.TryGetValue(destination, out Task? current)
                 && ReferenceEquals(current, initializationTask))
             {
                 _pageInitializationTasks.Remove(destination);

@@ -21,4 +21,19 @@ public sealed class MainShellTests
         Assert.True(shell.SelectedPage.Visible);
         Assert.False(shell.GetPage(PelriToDestination.StatusDiagnostics).Visible);
     }
+
+    [Fact]
+    public async Task APageIsInitializedOnceAndAgainOnlyAfterAFailure()
+    {
+        int calls = 0;
+        using PelriToMainShell shell = new(
+            PelriToDestinationCatalog.All.ToDictionary(item => item.Destination, _ => new UserControl()),
+            (_, _) => ++calls == 1 ? Task.FromException(new IOException("first")) : Task.CompletedTask);
+
+        await Assert.ThrowsAsync<IOException>(() => shell.EnsurePageInitializedAsync(PelriToDestination.SettingsMaintenance));
+        await shell.EnsurePageInitializedAsync(PelriToDestination.SettingsMaintenance);
+        await shell.EnsurePageInitializedAsync(PelriToDestination.SettingsMaintenance);
+
+        Assert.Equal(2, calls);
+    }
 }

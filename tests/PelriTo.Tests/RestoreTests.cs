@@ -78,6 +78,9 @@ public sealed class RestoreTests
         Assert.Equal("{\"note\":\"live\"}", File.ReadAllText(memoryFile));
         Assert.True(File.Exists(root.Paths.PelriToDbPath));
         Assert.Null(BackupRestoreService.SettleAfterRestart(root.Paths, root.Logger));
+
+        BackupTests.WriteFile(BackupRestoreService.MarkerPath(root.Paths), "not json");
+        Assert.Equal(BackupRestoreService.RollbackFailedStatus, BackupRestoreService.SettleAfterRestart(root.Paths, root.Logger));
     }
 
     [Fact]

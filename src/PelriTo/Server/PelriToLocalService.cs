@@ -48,7 +48,16 @@ internal sealed class PelriToLocalService
             })
             .Configure(app => app.Use(HandleAsync))
             .Build();
-        await host.StartAsync();
+        try
+        {
+            await host.StartAsync();
+        }
+        catch
+        {
+            host.Dispose();
+            throw;
+        }
+
         _host = host;
     }
 

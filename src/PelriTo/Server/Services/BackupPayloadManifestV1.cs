@@ -94,7 +94,7 @@ internal sealed record BackupPayloadManifestV1(
                 string path = GetRequiredString(item, "path");
                 long size = GetRequiredInt64(item, "size");
                 string sha256 = GetRequiredString(item, "sha256");
-                if (!IsAllowedArchivePath(path) || !paths.Add(path) || size < 0 || sha256.Length != 64)
+                if (!IsAllowedArchivePath(path) || !paths.Add(path) || size < 0 || size > long.MaxValue - total || sha256.Length != 64)
                     throw InvalidManifest();
 
                 total += size;

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Text;
+using Microsoft.Win32.SafeHandles;
 using Microsoft.AspNetCore.Http;
 
 namespace PelriTo.Server.Services;
@@ -30,9 +32,14 @@ internal static class LocalReadAccessPolicy
     {
         string full = Path.GetFullPath(path);
         bool exists = isDirectory ? Directory.Exists(full) : File.Exists(full);
-        if (!exists || Path.DirectorySeparatorChar != '/')
+        if (!exists)
         {
             return full;
+        }
+
+        if (Path.DirectorySeparatorChar != '/')
+        {
+            return FinalPath(full, isDirectory);
         }
 
         IntPtr resolved = RealPath(full, IntPtr.Zero);
@@ -50,6 +57,28 @@ internal static class LocalReadAccessPolicy
             Free(resolved);
         }
     }
+
+    private static string FinalPath(string full, bool isDirectory)
+    {
+        const uint BackupSemantics = 0x02000000;
+        using SafeFileHandle handle = CreateFile(full, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero, FileMode.Open, isDirectory ? BackupSemantics : 0, IntPtr.Zero);
+        StringBuilder buffer = new(1024);
+        int length = handle.IsInvalid ? 0 : GetFinalPathNameByHandle(handle, buffer, buffer.Capacity, 0);
+        if (length == 0 || length >= buffer.Capacity)
+        {
+            throw new IOException("the path could not be resolved");
+        }
+
+        string final = buffer.ToString();
+        return final.StartsWith(@"\\?\UNC\", StringComparison.Ordinal) ? @"\\" + final.Substring(8)
+            : final.StartsWith(@"\\?\", StringComparison.Ordinal) ? final.Substring(4) : final;
+    }
+
+    [DllImport("kernel32", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern SafeFileHandle CreateFile(string path, uint access, FileShare share, IntPtr security, FileMode mode, uint flags, IntPtr template);
+
+    [DllImport("kernel32", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern int GetFinalPathNameByHandle(SafeFileHandle handle, StringBuilder path, int length, uint flags);
 
     [DllImport("libc", EntryPoint = "realpath", SetLastError = true)]
     private static extern IntPtr RealPath(string path, IntPtr resolved);
