@@ -1,9 +1,5 @@
 namespace PelriTo.Server.Services;
 
-#pragma warning disable CS0436
-
-using PelriTo.Server.Models;
-
 public sealed record LegacyStorageRootInfo(string ProductFolder, string RootPath, string ContextRootPath, bool IsExpectedRetainedSource);
 
 public sealed record ContextDocumentInfo(string Name, string Path, bool Exists, string ResourceUri, string MimeType);

@@ -1,9 +1,7 @@
-using PelriTo.Server.Services;
-
 namespace PelriTo.Server.Services;
 
 /// <summary>
-/// Pure decision logic for the first-launch Context Setup gate (#193).
+/// Pure decision logic for the first-launch Context Setup gate.
 /// </summary>
 internal static class ContextSetupGate
 {
@@ -27,7 +25,7 @@ internal static class ContextSetupGate
     }
 
     /// <summary>
-    /// True when the folder access step should be shown (#194).
+    /// True when the folder access step should be shown.
     /// </summary>
     internal static bool ShouldShowAccessStep(
         bool setupComplete,
@@ -44,7 +42,7 @@ internal static class ContextSetupGate
 
     /// <summary>
     /// True when the window should be shown at start, either because it was requested or
-    /// because a setup step still needs to be shown (#193).
+    /// because a setup step still needs to be shown.
     /// </summary>
     internal static bool ShouldShowWindowAtStart(
         bool wantsWindow,

@@ -1,9 +1,7 @@
-using PelriTo.Server.Services;
-
 namespace PelriTo.Server.Services;
 
 /// <summary>
-/// Small setup-state commits for first launch (#193). Each helper returns the updated
+/// Small setup-state commits for first launch. Each helper returns the updated
 /// preferences only when saving them succeeded.
 /// </summary>
 internal static class ContextSetupState
@@ -59,7 +57,7 @@ internal static class ContextSetupState
     }
 
     /// <summary>
-    /// After validated restore recovery and restart, continue setup at folder access (#193, #194).
+    /// After validated restore recovery and restart, continue setup at folder access.
     /// </summary>
     internal static PelriToPreferences TryCompleteAfterValidatedRestore(
         string preferencesPath,
