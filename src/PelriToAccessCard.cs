@@ -139,13 +139,13 @@ internal sealed class PelriToAccessCard : Panel
         BorderStyle = BorderStyle.FixedSingle;
 
         _titleLabel = CreateTitle(HeadingText);
-        _wholeIndexToggle = CreateHeaderMode("Whole index", PelriToAccessUiMode.WholeIndex);
-        _bothToggle = CreateHeaderMode("Whole index + Folder", PelriToAccessUiMode.FolderAndWholeIndex);
-        _folderToggle = CreateHeaderMode("Folder", PelriToAccessUiMode.Folder);
+        _wholeIndexToggle = CreateHeaderMode(PelriToAccessUi.WholeIndexName, PelriToAccessUiMode.WholeIndex);
+        _bothToggle = CreateHeaderMode(PelriToAccessUi.FolderAndWholeIndexName, PelriToAccessUiMode.FolderAndWholeIndex);
+        _folderToggle = CreateHeaderMode(PelriToAccessUi.FolderName, PelriToAccessUiMode.Folder);
         _modeTrack = PelriToCardHeader.CreateTrack(_wholeIndexToggle, _bothToggle, _folderToggle);
 
-        _leftOffLabel = CreateCardBody("Whole index is off");
-        _leftSentence = CreateSideSentence("PelriTo reads files for AI in your whole SelvaVel index.");
+        _leftOffLabel = CreateCardBody(PelriToAccessUi.WholeIndexOffText);
+        _leftSentence = CreateSideSentence(PelriToAccessUi.WholeIndexSideSentence);
         _leftAddressValue = CreateValueLabel();
         _leftJsonBox = CreateJsonLabel();
         _leftCopyAddressButton = CreateButton(CopyAddressButtonText, (_, _) => CopyTextRequested?.Invoke(_leftAddressValue.Text));
@@ -153,8 +153,8 @@ internal sealed class PelriToAccessCard : Panel
         _regenerateButton = CreateButton(RegenerateButtonText, (_, _) => RegenerateRequested?.Invoke());
         _leftButtons = CreateButtonRow(_leftCopyAddressButton, _leftCopyJsonButton, _regenerateButton);
         _pendingLabel = CreateCardBody(setup
-            ? "The whole-index address is made when you continue. Find it later in Settings > Access."
-            : "This address appears once the folder is saved.");
+            ? PelriToAccessUi.SetupWholeIndexAddressPendingSentence
+            : PelriToAccessUi.WholeIndexAddressPendingSentence);
         _leftColumnSpacer = new Panel
         {
             Height = 0,
@@ -171,8 +171,8 @@ internal sealed class PelriToAccessCard : Panel
             _leftJsonBox,
             _tokenFrame);
 
-        _rightOffLabel = CreateCardBody("Folder is off");
-        _rightSentence = CreateSideSentence("PelriTo reads files for AI in just this folder.");
+        _rightOffLabel = CreateCardBody(PelriToAccessUi.FolderOffText);
+        _rightSentence = CreateSideSentence(PelriToAccessUi.FolderSideSentence);
         _folderBox = CreatePathLabel();
         _browseButton = CreateButton(BrowseButtonText, (_, _) => BrowseRequested?.Invoke());
         _browseRow = CreateButtonRow(_browseButton);
@@ -702,8 +702,8 @@ internal sealed class PelriToAccessCard : Panel
 
     private static LinkLabel CreateConnectLink()
     {
-        const string text = "Paste this into your AI's MCP settings, or open the connect guide.";
-        const string anchor = "open the connect guide";
+        const string text = PelriToAccessUi.ConnectLinkText;
+        const string anchor = PelriToAccessUi.ConnectLinkPhrase;
         LinkLabel link = new LinkLabel
         {
             AutoSize = true,

@@ -54,7 +54,7 @@ public sealed class BackupExportService
     }
 
     internal static string FormatBackupFileName(string machineName, DateTime timestamp)
-        => $"PelriTo_Backup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{".mcbackup"}";
+        => $"PelriTo_Backup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{DailyAutoBackup.FileExtension}";
 
     internal static string FormatAutoBackupFileName(string machineName, DateTime timestamp)
         => $"{DailyAutoBackup.Prefix(SanitizeMachineToken(machineName))}{timestamp:yyyy-MM-dd_HHmmss}{DailyAutoBackup.FileExtension}";
@@ -144,7 +144,7 @@ public sealed class BackupExportService
         destinationPath = Path.GetFullPath(destinationPath);
 
         string? destinationDirectory = Path.GetDirectoryName(destinationPath);
-        if (!string.Equals(Path.GetExtension(destinationPath), ".mcbackup", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetExtension(destinationPath), DailyAutoBackup.FileExtension, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("Portable backups must use the .mcbackup file extension.", nameof(destinationPath));
 
         if (IsForbiddenDestination(destinationPath))

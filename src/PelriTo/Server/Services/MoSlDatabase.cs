@@ -9,8 +9,8 @@ namespace PelriTo.Server.Services;
 /// </summary>
 public sealed class MoSlUnavailableException(MoSlState state) :
     InvalidOperationException(state == MoSlState.Locked
-        ? "The SelvaVel index is temporarily unavailable because another program has it locked. Try again shortly. Memory and context files still work."
-        : "SelvaVel is building its search index, so the index is temporarily unavailable. Try again in a few minutes. Memory and context files still work.")
+        ? LockedMessage
+        : IndexBusyMessage)
 {
     internal const string IndexBusyMessage =
         "SelvaVel is building its search index, so the index is temporarily unavailable. Try again in a few minutes. Memory and context files still work.";

@@ -1,4 +1,4 @@
 namespace PelriTo.Server.Services;
 
-/// <summary>Одно направление использования родового/прежнего рабочего токена в серверной статистике: кто и когда.</summary>
+/// <summary>One whole-index token in the use history: when it became current, when it was last presented, and how many requests it served.</summary>
 internal sealed record PelriToTokenUse(string Token, DateTime? ActivatedUtc, DateTime? LastUseUtc, int RequestCount = 0);

@@ -235,7 +235,7 @@ internal sealed class PelriToSettingsPage : UserControl, IPelriToThemedPage
     internal PelriToAccessCard AccessCard => _accessCard;
 
     internal string FirstHostedCardHeading => _root.GetControlFromPosition(0, 1) is PelriToAccessCard
-        ? "AI Access"
+        ? PelriToAccessCard.HeadingText
         : string.Empty;
 
     internal PelriToBackupDestinationCard BackupDestinationCard => _backupDestinationCard;
