@@ -303,11 +303,11 @@ internal sealed partial class PelriToNavigationRail : UserControl
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        int verticalPadding = LogicalToDeviceUnits(RailPadding);
+        int padding = LogicalToDeviceUnits(RailPadding);
         int rowHeight = LogicalToDeviceUnits(RowHeight);
-        int width = Math.Max(0, ClientSize.Width - verticalPadding * 2);
-        int x = verticalPadding;
-        int y = verticalPadding;
+        int width = Math.Max(0, ClientSize.Width - padding * 2);
+        int x = padding;
+        int y = padding;
         foreach (PelriToDestinationDefinition definition in PelriToDestinationCatalog.All)
         {
             if (definition.Destination != PelriToDestination.SettingsMaintenance)
@@ -319,7 +319,7 @@ internal sealed partial class PelriToNavigationRail : UserControl
 
         int settingsTop = Math.Max(
             y,
-            ClientSize.Height - verticalPadding - rowHeight);
+            ClientSize.Height - padding - rowHeight);
         _rows[PelriToDestination.SettingsMaintenance].SetBounds(x, settingsTop, width, rowHeight);
     }
 

@@ -176,7 +176,7 @@ internal sealed record PelriToAccessSettings(
         for (var i = 0; i < rows.Count; i++)
         {
             var row = rows[i];
-            result[i] = new PelriToTokenUseLine(i == 0 ? "Current" : "Previous",
+            result[i] = new PelriToTokenUseLine(i == 0 ? PelriToTokenUseLine.CurrentRole : PelriToTokenUseLine.PreviousRole,
                 FormatDay(row.ActivatedUtc), FormatDay(row.LastUseUtc), row.RequestCount);
         }
         return result;
@@ -269,14 +269,14 @@ public sealed class PelriToAccessPolicy
     {
         var path = context.Request.Path.Value ?? "";
         var isMcp = LocalAuthenticationPolicy.IsMcpTransportPath(context.Request.Path);
-        var portioned = isMcp && path.Length > "/mcp/".Length;
+        var isTokenAddress = isMcp && path.Length > "/mcp/".Length;
         var settings = PelriToAccessSettings.LoadAndNotePresented(
-            _paths.ConfigPath, portioned ? path["/mcp/".Length..] : null);
-        if (portioned)
+            _paths.ConfigPath, isTokenAddress ? path["/mcp/".Length..] : null);
+        if (isTokenAddress)
         {
             var presented = path["/mcp/".Length..];
             var accepted = settings.FolderPath is not null
-                // With the token off, no portion authorizes anything.
+                // With the token off, no token address authorizes anything.
                 && settings.WholeIndexEnabled
                 && settings.WholeIndexToken.Length > 0
                 && CryptographicOperations.FixedTimeEquals(
@@ -284,11 +284,11 @@ public sealed class PelriToAccessPolicy
                     SHA256.HashData(Encoding.UTF8.GetBytes(settings.WholeIndexToken)));
             if (!accepted) throw new UnauthorizedAccessException("invalid Whole index address");
         }
-        context.Items[ProfileKey] = new PelriToAccessProfile(portioned ? null : settings.FolderPath);
+        context.Items[ProfileKey] = new PelriToAccessProfile(isTokenAddress ? null : settings.FolderPath);
         if (isMcp) context.Request.Path = "/mcp";
     }
 
-    // Never log the portion: the token grants whole-index access for as long as it is current.
+    // Never log the token address: the token grants whole-index access for as long as it is current.
     internal static string SafePath(PathString path) =>
         LocalAuthenticationPolicy.IsMcpTransportPath(path) ? "/mcp" : path.Value ?? "";
 }
