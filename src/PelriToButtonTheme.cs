@@ -54,8 +54,7 @@ internal static class PelriToButtonTheme
 
     internal static void PaintOwnFace(Button button, PelriToPalette palette, bool selected)
     {
-        FaceState face;
-        if (!Faces.TryGetValue(button, out face))
+        if (!Faces.TryGetValue(button, out FaceState face))
         {
             face = new FaceState();
             Faces.Add(button, face);
@@ -134,8 +133,7 @@ internal static class PelriToButtonTheme
     private static void UpdateFace(object sender, Action<FaceState> change)
     {
         Button button = sender as Button;
-        FaceState face;
-        if (button != null && Faces.TryGetValue(button, out face))
+        if (button != null && Faces.TryGetValue(button, out FaceState face))
         {
             change(face);
             button.Invalidate();
@@ -145,8 +143,7 @@ internal static class PelriToButtonTheme
     private static void OnPaintFace(object sender, PaintEventArgs e)
     {
         Button button = sender as Button;
-        FaceState face;
-        if (button == null || !Faces.TryGetValue(button, out face))
+        if (button == null || !Faces.TryGetValue(button, out FaceState face))
         {
             return;
         }
@@ -183,9 +180,7 @@ internal static class PelriToButtonTheme
             }
         }
 
-        bool showFocusRectangle;
-        bool showMnemonics;
-        (showFocusRectangle, showMnemonics) = KeyboardCues(button);
+        (bool showFocusRectangle, bool showMnemonics) = KeyboardCues(button);
         if (button.Focused && showFocusRectangle)
         {
             using (Pen focus = new Pen(palette.PrimaryText))
